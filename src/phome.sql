@@ -1,0 +1,1 @@
+CREATE TABLE AppSettings (Key TEXT PRIMARY KEY, Value TEXT, IsEncrypeted BOOLEAN);
