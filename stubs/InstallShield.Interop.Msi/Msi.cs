@@ -28,16 +28,13 @@ namespace InstallShield.Interop.Msi
         /// <summary>The Install of the session with this handle.</summary>
         public static Install CustomActionHandle(int handle)
         {
-            lock (sessions)
+            Install install;
+            if (!sessions.TryGetValue(handle, out install))
             {
-                Install install;
-                if (!sessions.TryGetValue(handle, out install))
-                {
-                    install = new Install();
-                    sessions[handle] = install;
-                }
-                return install;
+                install = new Install();
+                sessions[handle] = install;
             }
+            return install;
         }
     }
 }
