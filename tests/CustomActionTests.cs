@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -48,7 +47,7 @@ namespace AccessMSIProperty.Tests
         /// <summary>Runs the custom action with a new session holding the given properties.</summary>
         private static Install Run(Action<AccessMSIProperty, int> customAction, params string[] properties)
         {
-            int handle = Interlocked.Increment(ref lastHandle);
+            int handle = ++lastHandle;
             Install install = Installer.CustomActionHandle(handle);
             for (int i = 0; i < properties.Length; i += 2)
             {
