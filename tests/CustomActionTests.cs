@@ -20,7 +20,6 @@ namespace AccessMSIProperty.Tests
     /// </summary>
     public class CustomActionTests
     {
-        private const string UNINSTALL_ROOT = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
         private static readonly string Root = Path.Combine(Path.GetTempPath(), "AccessMSIPropertyTests-" + Guid.NewGuid());
         private static int lastHandle;
 
@@ -30,9 +29,9 @@ namespace AccessMSIProperty.Tests
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Root, "eventlog"));
         }
 
-        private static string Constant(string name)
+        private static string Constant(Type type, string name)
         {
-            return (string)typeof(AccessMSIProperty).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return (string)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         }
 
         /// <summary>A new empty folder, set as InstallDir under the code's REGISTRY_ROOT.</summary>
@@ -40,7 +39,7 @@ namespace AccessMSIProperty.Tests
         {
             string installDir = Path.Combine(Root, Guid.NewGuid().ToString());
             Directory.CreateDirectory(installDir);
-            Registry.LocalMachine.CreateSubKey(Constant("REGISTRY_ROOT")).SetValue(Constant("INSTALL_DIR_KEY_NAME"), installDir);
+            Registry.LocalMachine.CreateSubKey(Constant(typeof(AccessMSIProperty), "REGISTRY_ROOT")).SetValue(Constant(typeof(AccessMSIProperty), "INSTALL_DIR_KEY_NAME"), installDir);
             return installDir;
         }
 
@@ -171,10 +170,11 @@ namespace AccessMSIProperty.Tests
         /// <summary>Leaves Windows' list of installed programs with just these DisplayName, UninstallString pairs.</summary>
         private static void InstalledPrograms(params string[] entries)
         {
-            Registry.LocalMachine.DeleteSubKeyTree(UNINSTALL_ROOT, false);
+            string uninstallRoot = Constant(typeof(Dell.Services.PHome.CustomInstallActions.CustomInstallActions), "UNINSTALL_ROOT");
+            Registry.LocalMachine.DeleteSubKeyTree(uninstallRoot, false);
             for (int i = 0; i < entries.Length; i += 2)
             {
-                RegistryKey entry = Registry.LocalMachine.CreateSubKey(UNINSTALL_ROOT + @"\{" + Guid.NewGuid() + "}");
+                RegistryKey entry = Registry.LocalMachine.CreateSubKey(uninstallRoot + @"\{" + Guid.NewGuid() + "}");
                 entry.SetValue("DisplayName", entries[i]);
                 entry.SetValue("UninstallString", entries[i + 1]);
             }
