@@ -298,10 +298,13 @@ namespace AccessMSIProperty
         /// </summary>
         private string GetPhomeDBBackupPath()
         {
-            RegistryKey diagKey = Registry.LocalMachine.OpenSubKey(REGISTRY_ROOT);
-            // Convert.ToString turns a missing value (null) into an empty string, which the check
-            // below treats as missing.
-            string phomedbpath = diagKey == null ? null : Convert.ToString(diagKey.GetValue(INSTALL_DIR_KEY_NAME));
+            string phomedbpath;
+            using (RegistryKey diagKey = Registry.LocalMachine.OpenSubKey(REGISTRY_ROOT))
+            {
+                // Convert.ToString turns a missing value (null) into an empty string, which the check
+                // below treats as missing.
+                phomedbpath = diagKey == null ? null : Convert.ToString(diagKey.GetValue(INSTALL_DIR_KEY_NAME));
+            }
             if (string.IsNullOrEmpty(phomedbpath))
             {
                 return PHOMEDB_PATH;
