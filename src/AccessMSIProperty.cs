@@ -6,7 +6,6 @@ using System.Data;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
-using System.Threading;
 
 namespace AccessMSIProperty
 {
@@ -91,25 +90,22 @@ namespace AccessMSIProperty
                     customAction.StartInfo.Arguments = "\"" + escapedMessage + "\"";
                     customAction.StartInfo.UseShellExecute = false;
                     customAction.StartInfo.CreateNoWindow = true;
-                    using (AutoResetEvent waiter = new AutoResetEvent(false))
+                    customAction.Start();
+                    // Waits up to 120000 ms, which is two minutes. If the helper is still
+                    // running after that, it is killed so the uninstall does not hang.
+                    if (customAction.WaitForExit(120000))
+                    {                            
+                        customAction.Close();
+                        customAction.Dispose();
+                    }
+                    else
                     {
-                        customAction.Start();
-                        // Waits up to 120000 ms, which is two minutes. If the helper is still
-                        // running after that, it is killed so the uninstall does not hang.
-                        if (customAction.WaitForExit(120000))
-                        {                            
-                            customAction.Close();
-                            customAction.Dispose();
-                        }
-                        else
+                        if (!customAction.HasExited)
                         {
-                            if (!customAction.HasExited)
-                            {
-                                customAction.Kill();
-                                // Kill only requests termination, so this waits until the process
-                                // has really exited before it is disposed.
-                                customAction.WaitForExit();
-                            }
+                            customAction.Kill();
+                            // Kill only requests termination, so this waits until the process
+                            // has really exited before it is disposed.
+                            customAction.WaitForExit();
                         }
                     }
                 }                
