@@ -2,7 +2,6 @@ using Dell.Services.PHome.CustomInstallActions;
 using InstallShield.Interop.Msi;
 using Microsoft.Win32;
 using System;
-using System.Data;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
