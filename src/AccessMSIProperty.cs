@@ -142,8 +142,7 @@ namespace AccessMSIProperty
                         // through leaves none of them changed.
                         using (SQLiteTransaction txn = cnn.BeginTransaction())
                         {
-                            string Querystr = null;
-                            Querystr = @"SELECT Key FROM AppSettings WHERE Key=@ProxySvrAddKey";
+                            string Querystr = @"SELECT Key FROM AppSettings WHERE Key=@ProxySvrAddKey";
                             SQLiteCommand sqlitecmd = new SQLiteCommand(Querystr, cnn);
                             sqlitecmd.Parameters.AddWithValue("@ProxySvrAddKey", "ProxyServerAddress");
                             // ExecuteScalar returns null when no row has the key. Each setting is
