@@ -147,8 +147,8 @@ namespace AccessMSIProperty
                             sqlitecmd.Parameters.AddWithValue("@ProxySvrAddKey", "ProxyServerAddress");
                             // ExecuteScalar returns null when no row has the key. Each setting is
                             // therefore inserted the first time and updated after that.
-                            object count = sqlitecmd.ExecuteScalar();
-                            if (count == null)
+                            object existingKey = sqlitecmd.ExecuteScalar();
+                            if (existingKey == null)
                             {
                                 // The INSERT gives no column list, so it depends on AppSettings
                                 // having exactly three columns in the order key, value and
@@ -171,8 +171,8 @@ namespace AccessMSIProperty
                             Querystr = @"SELECT Key FROM AppSettings WHERE Key=@ProxyPortKey";
                             sqlitecmd = new SQLiteCommand(Querystr, cnn);
                             sqlitecmd.Parameters.AddWithValue("@ProxyPortKey", "ProxyPortNumber");
-                            count = sqlitecmd.ExecuteScalar();
-                            if (count == null)
+                            existingKey = sqlitecmd.ExecuteScalar();
+                            if (existingKey == null)
                             {
                                 Querystr = @"INSERT INTO AppSettings Values(@ProxyPortKey,@ProxyPortValue,@ProxyPortEncrypt)";
                             }
@@ -190,8 +190,8 @@ namespace AccessMSIProperty
                             Querystr = @"SELECT Key FROM AppSettings WHERE Key=@ProxyUseKey";
                             sqlitecmd = new SQLiteCommand(Querystr, cnn);
                             sqlitecmd.Parameters.AddWithValue("@ProxyUseKey", "UseProxySettings");
-                            count = sqlitecmd.ExecuteScalar();
-                            if (count == null)
+                            existingKey = sqlitecmd.ExecuteScalar();
+                            if (existingKey == null)
                             {
                                 Querystr = @"INSERT INTO AppSettings Values(@ProxyUseKey,@ProxyUseValue,@ProxyUseEncrypt)";
                             }
@@ -218,8 +218,8 @@ namespace AccessMSIProperty
                             Querystr = @"SELECT Key FROM AppSettings WHERE Key=@ProxyUseAuthKey";
                             sqlitecmd = new SQLiteCommand(Querystr, cnn);
                             sqlitecmd.Parameters.AddWithValue("@ProxyUseAuthKey", "UseProxyAuthentication");
-                            count = sqlitecmd.ExecuteScalar();
-                            if (count == null)
+                            existingKey = sqlitecmd.ExecuteScalar();
+                            if (existingKey == null)
                             {
                                 Querystr = @"INSERT INTO AppSettings Values(@ProxyUseAuthKey,@ProxyUseAuthValue,@ProxyUseAuthEncrypt)";
                             }
@@ -237,8 +237,8 @@ namespace AccessMSIProperty
                             Querystr = @"SELECT Key FROM AppSettings WHERE Key=@ProxyUserNameKey";
                             sqlitecmd = new SQLiteCommand(Querystr, cnn);
                             sqlitecmd.Parameters.AddWithValue("@ProxyUserNameKey", "ProxyUserName");
-                            count = sqlitecmd.ExecuteScalar();
-                            if (count == null)
+                            existingKey = sqlitecmd.ExecuteScalar();
+                            if (existingKey == null)
                             {
                                 Querystr = @"INSERT INTO AppSettings Values(@ProxyUserNameKey, @ProxyUserNameValue, @ProxyUserNameEncrypt)";
                             }
@@ -256,8 +256,8 @@ namespace AccessMSIProperty
                             Querystr = @"SELECT Key FROM AppSettings WHERE Key=@ProxyPasswordKey";
                             sqlitecmd = new SQLiteCommand(Querystr, cnn);
                             sqlitecmd.Parameters.AddWithValue("@ProxyPasswordKey", "ProxyPassword");
-                            count = sqlitecmd.ExecuteScalar();
-                            if (count == null)
+                            existingKey = sqlitecmd.ExecuteScalar();
+                            if (existingKey == null)
                             {
                                 Querystr = @"INSERT INTO AppSettings Values(@ProxyPasswordKey,@ProxyPasswordValue,@ProxyPasswordEncrypt)";
                             }
