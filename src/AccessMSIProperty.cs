@@ -26,7 +26,7 @@ namespace AccessMSIProperty
             try
             {
                 Install install = Installer.CustomActionHandle(handle);
-                string Message = "Feedback";
+                string Message;
                 string Feedback;
                 if (install.GetProperty("SENDFEEDBACK") == "1")
                 {
