@@ -75,7 +75,7 @@ namespace AccessMSIProperty
                     // a fixed message.
                     Message = "No feedback given";
                 }
-                string phomedbpath = GetPhomeDBBackupPath();
+                string phomedbpath = GetPhomeDBPath();
                 // Each run of backslashes before a double quote is doubled and the quote is
                 // escaped, so the whole message reaches the helper as one argument under the
                 // Windows command-line parsing rules. For example, the text a\"b becomes a\\\"b.
@@ -128,7 +128,7 @@ namespace AccessMSIProperty
             //Update PHomeDB
             try
             {
-                string phomedbpath = GetPhomeDBBackupPath();
+                string phomedbpath = GetPhomeDBPath();
                 string ConnectionString = "Data Source=" + phomedbpath + @"\phome.db";
 
                 // Nothing is written unless both the address and the port are given. In that case,
@@ -290,7 +290,7 @@ namespace AccessMSIProperty
         /// empty, it falls back to the fixed bin path. The path serves as the folder for both
         /// phome.db and DeRegisterClient.exe.
         /// </summary>
-        private string GetPhomeDBBackupPath()
+        private string GetPhomeDBPath()
         {
             string phomedbpath;
             using (RegistryKey diagKey = Registry.LocalMachine.OpenSubKey(REGISTRY_ROOT))
