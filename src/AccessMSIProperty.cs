@@ -329,8 +329,7 @@ namespace AccessMSIProperty
             Install install = Installer.CustomActionHandle(handle);
             // DSET_RUNNING is set only when the uninstall reports success. A failed removal leaves
             // the property as it was.
-            bool uninstall = CustomInstallActions.UninstallDsetBuild(true);
-            if (uninstall)
+            if (CustomInstallActions.UninstallDsetBuild(true))
             {
                 install.SetProperty("DSET_RUNNING", "1");
             }
@@ -339,8 +338,7 @@ namespace AccessMSIProperty
         {
             Install install = Installer.CustomActionHandle(handle);
             // LASSO_RUNNING is set only when the uninstall reports success, mirroring RemoveDSET.
-            bool uninstall = CustomInstallActions.UninstallLassoBuild(true);
-            if (uninstall)
+            if (CustomInstallActions.UninstallLassoBuild(true))
             {
                 install.SetProperty("LASSO_RUNNING", "1");
             }
